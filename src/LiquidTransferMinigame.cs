@@ -3687,7 +3687,7 @@ namespace RealisticLiquidTransfer
             float velocity,
             bool forceWeak)
         {
-            if (material == ContainerMaterial.None)
+            if (material == ContainerMaterial.Unknown)
             {
                 return;
             }

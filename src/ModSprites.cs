@@ -115,6 +115,36 @@ namespace RealisticLiquidTransfer
             return defaultContainer;
         }
 
+        /// <summary>
+        /// The loaded sprite with exactly this name (case aside), or null.
+        /// </summary>
+        internal static Sprite GetSprite(string spriteName)
+        {
+            return ContainerSprites.TryGetValue(spriteName, out Sprite sprite) ? sprite : null;
+        }
+
+        internal static Sprite GetFunnelWorldSprite()
+        {
+            return GetSprite("funnel-world");
+        }
+
+        /// <summary>
+        /// Finds the name the sprite was loaded under and looks that name up in the generated
+        /// catalog.
+        /// </summary>
+        internal static bool TryGetPrecomputedBoundary(Sprite sprite, out ContainerBoundaryData boundary)
+        {
+            foreach (KeyValuePair<string, Sprite> entry in ContainerSprites)
+            {
+                if (entry.Value == sprite)
+                {
+                    return GeneratedContainerBoundaryCatalog.TryGet(entry.Key, out boundary);
+                }
+            }
+            boundary = default(ContainerBoundaryData);
+            return false;
+        }
+
         private static string GetDefaultContainerNameForCapacity(float capacity)
         {
             // Out-of-range, negative and non-finite capacities use the plain default. Each band
