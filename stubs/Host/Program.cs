@@ -23,7 +23,7 @@ pointer X Y | press [right] | release [right] | key shift|escape down|up
 frames N                           run N frames (escape = press Escape for one frame)
 drag NAME | drain-hover | drain-release   drag an item over the drain and let go
 show [NAMES]                       containers' amounts
-minigame                           the open minigame
+minigame | ui                      the open minigame; its graphics: screen position, rotation, vertices
 setting NAME [true|false]  settings  label KEY  loot  recipes  recipe-sprite ID  patches  help  quit";
 
     private static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
@@ -96,6 +96,15 @@ setting NAME [true|false]  settings  label KEY  loot  recipes  recipe-sprite ID 
                 foreach (string name in a.Length > 1 ? a.Skip(1) : Items.Keys) Show(name);
                 break;
             case "minigame": Console.WriteLine(Describe()); break;
+            case "ui":
+                foreach (var g in MinigameBase.main.minigameScreen.GetComponentsInChildren<UnityEngine.UI.Graphic>())
+                {
+                    if (!g.gameObject.activeInHierarchy) continue;
+                    Vector2 p = (Vector2)g.rectTransform.TransformPoint(g.rectTransform.rect.center) + GameStartup.ScreenSize * 0.5f;
+                    Vector2 size = Vector2.Scale(g.rectTransform.rect.size, g.transform.lossyScale);
+                    Console.WriteLine($"{g.gameObject.name}: screen ({p.x:0}, {p.y:0}), size {size.x:0}x{size.y:0}, rotation {g.transform.eulerAngles.z:0}, vertices {g.Rebuild().currentVertCount}");
+                }
+                break;
             case "setting":
                 SettingBool setting = Settings.Get<SettingBool>(a[1]) ?? throw new ArgumentException($"no setting '{a[1]}'");
                 if (a.Length > 2) setting.value = bool.Parse(a[2]);
