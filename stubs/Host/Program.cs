@@ -95,14 +95,19 @@ setting NAME [true|false]  settings  label KEY  loot  recipes  recipe-sprite ID 
             case "show":
                 foreach (string name in a.Length > 1 ? a.Skip(1) : Items.Keys) Show(name);
                 break;
-            case "minigame": Console.WriteLine(Describe()); break;
+            case "minigame":
+                Console.WriteLine(Describe());
+                // The liquid the simulation counts in each container (receiving, source) this frame.
+                if (MinigameBase.main.currentMinigame is Minigame open && open.GetType().GetField("currentContainerLiquidAmounts", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(open) is float[] amounts)
+                    Console.WriteLine($"in containers: {string.Join(", ", amounts.Select(x => x.ToString("0.#", CultureInfo.InvariantCulture)))}");
+                break;
             case "ui":
                 foreach (var g in MinigameBase.main.minigameScreen.GetComponentsInChildren<UnityEngine.UI.Graphic>())
                 {
                     if (!g.gameObject.activeInHierarchy) continue;
                     Vector2 p = (Vector2)g.rectTransform.TransformPoint(g.rectTransform.rect.center) + GameStartup.ScreenSize * 0.5f;
                     Vector2 size = Vector2.Scale(g.rectTransform.rect.size, g.transform.lossyScale);
-                    Console.WriteLine($"{g.gameObject.name}: screen ({p.x:0}, {p.y:0}), size {size.x:0}x{size.y:0}, rotation {g.transform.eulerAngles.z:0}, vertices {g.Rebuild().currentVertCount}");
+                    Console.WriteLine($"{g.gameObject.name}: screen ({p.x:0}, {p.y:0}), size {size.x:0}x{size.y:0}, rotation {g.transform.eulerAngles.z:0}, vertices {g.Rebuild().currentVertCount}{(g.mainTexture is Texture2D t && !(g is UnityEngine.UI.Image) ? $", drawn texture pixels {t.GetPixels32().Count(c => c.r > 0)}" : "")}");
                 }
                 break;
             case "setting":
