@@ -5,22 +5,6 @@ namespace RealisticLiquidTransfer.Tests;
 
 public class DrainAndSyringeTests : GameTest
 {
-    private static void Path(params (float x, float y)[] points)
-    {
-        foreach ((float x, float y) in points)
-        {
-            Input.mousePosition = new Vector3(x, y);
-            Frames(2);
-        }
-    }
-
-    private static void Escape()
-    {
-        Input.Press(KeyCode.Escape);
-        Frames(1);
-        Input.Release(KeyCode.Escape);
-    }
-
     private static void ReleaseOverDrain(Item item)
     {
         PlayerCamera camera = PlayerCamera.main;

@@ -27,4 +27,23 @@ public abstract class GameTest
     {
         for (int i = 0; i < count; i++) GameStartup.Frame();
     }
+
+    protected static void Pointer(float x, float y, int frames = 2)
+    {
+        Input.mousePosition = new Vector3(x, y);
+        Frames(frames);
+    }
+
+    /// <summary>Moves the pointer through the points, two frames at each.</summary>
+    protected static void Path(params (float x, float y)[] points)
+    {
+        foreach ((float x, float y) in points) Pointer(x, y);
+    }
+
+    protected static void Escape()
+    {
+        Input.Press(KeyCode.Escape);
+        Frames(1);
+        Input.Release(KeyCode.Escape);
+    }
 }

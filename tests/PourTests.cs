@@ -6,39 +6,24 @@ namespace RealisticLiquidTransfer.Tests;
 
 public class PourTests : GameTest
 {
-    private static void Move(float x, float y, int frames = 2)
-    {
-        Input.mousePosition = new Vector3(x, y);
-        Frames(frames);
-    }
-
     /// <summary>Lifts the bottle beside the glass, tips it past level with the right mouse and holds it over the glass.</summary>
     private static void PourBottleIntoGlass()
     {
-        Move(1046, 292, 1);
+        Pointer(1046, 292, 1);
         Input.Press(KeyCode.Mouse0);
-        Move(1046, 292, 1);
-        Move(1046, 450, 3);
-        Move(1046, 600, 3);
+        Pointer(1046, 292, 1);
+        Pointer(1046, 450, 3);
+        Pointer(1046, 600, 3);
         Input.Release(KeyCode.Mouse0);
-        Move(1150, 600, 1);
+        Pointer(1150, 600, 1);
         Input.Press(KeyCode.Mouse1);
-        foreach ((float x, float y) in new[] { (1150f, 600f), (1150f, 650f), (1150f, 750f), (1150f, 850f), (1150f, 950f), (1100f, 1000f), (1050f, 1040f) })
-            Move(x, y);
+        Path((1150, 600), (1150, 650), (1150, 750), (1150, 850), (1150, 950), (1100, 1000), (1050, 1040));
         Input.Release(KeyCode.Mouse1);
-        Move(1129, 1023, 1);
+        Pointer(1129, 1023, 1);
         Input.Press(KeyCode.Mouse0);
-        foreach ((float x, float y) in new[] { (1129f, 1023f), (1100f, 950f), (1080f, 880f), (1060f, 800f), (1060f, 740f) })
-            Move(x, y);
+        Path((1129, 1023), (1100, 950), (1080, 880), (1060, 800), (1060, 740));
         Input.Release(KeyCode.Mouse0);
         Frames(180);
-    }
-
-    private static void Escape()
-    {
-        Input.Press(KeyCode.Escape);
-        Frames(1);
-        Input.Release(KeyCode.Escape);
     }
 
     private static int DrawnLiquidPixels() =>
