@@ -5,6 +5,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using TMPro;
 using UnityEngine;
@@ -468,9 +469,21 @@ public static class GameStartup
             .Select(g => new RaycastResult { gameObject = g }).ToList();
     }
 
-    /// <summary>One frame: the camera reads input, the open minigame updates, time moves on.</summary>
+    private static readonly Dictionary<Type, MethodInfo> Updates = new Dictionary<Type, MethodInfo>();
+
+    /// <summary>
+    /// One frame: every active behaviour's Update runs (plug-ins included), the camera reads input,
+    /// the open minigame updates, time moves on.
+    /// </summary>
     public static void Frame()
     {
+        foreach (MonoBehaviour behaviour in GameObject.All.Where(g => g.activeInHierarchy).SelectMany(g => g.components).OfType<MonoBehaviour>().ToList())
+        {
+            Type type = behaviour.GetType();
+            if (!Updates.TryGetValue(type, out MethodInfo update))
+                Updates[type] = update = type.GetMethod("Update", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null, Type.EmptyTypes, null);
+            if (behaviour.isActiveAndEnabled) update?.Invoke(behaviour, null);
+        }
         List<RaycastResult> uiCasts = RaycastAll();
         PlayerCamera.main.HandleInput();
         if (PlayerCamera.main.dragItem) PlayerCamera.main.HandleWhileDragging(uiCasts);

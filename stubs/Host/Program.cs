@@ -24,15 +24,19 @@ frames N                           run N frames (escape = press Escape for one f
 drag NAME | drain-hover | drain-release   drag an item over the drain and let go
 show [NAMES]                       containers' amounts
 minigame | ui                      the open minigame; its graphics: screen position, rotation, vertices
-setting NAME [true|false]  settings  label KEY  loot  recipes  recipe-sprite ID  patches  help  quit";
+setting NAME [true|false]  settings  label KEY  loot  recipes  recipe-sprite ID  patches  help  quit
+host [PORT] | join PORT [ADDRESS]  with the multiplayer mod loaded (argument multiplayer): host, or join a host
+wait MS                            run frames for MS milliseconds of real time (network messages arrive)";
 
     private static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 
     private static void Main(string[] args)
     {
-        string modPath = args.Length > 0 ? args[0] : Path.Combine(AppContext.BaseDirectory, "RealisticLiquidTransfer.dll");
-        Assembly mod = Assembly.LoadFrom(modPath);
-        foreach (var plugin in Chainloader.LoadPlugins(mod)) Console.WriteLine($"loaded plug-in {plugin.GetType().FullName}");
+        string modPath = args.FirstOrDefault(arg => arg.EndsWith(".dll")) ?? Path.Combine(AppContext.BaseDirectory, "RealisticLiquidTransfer.dll");
+        // The loader loads every plug-in in its folder; the multiplayer mod stand-in only when asked.
+        List<Assembly> plugins = new List<Assembly> { Assembly.LoadFrom(modPath) };
+        if (args.Contains("multiplayer")) plugins.Insert(0, Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "Together.dll")));
+        foreach (var plugin in plugins.SelectMany(Chainloader.LoadPlugins)) Console.WriteLine($"loaded plug-in {plugin.GetType().FullName}");
         GameStartup.Run();
         string line;
         while ((line = Console.ReadLine()) != null)
@@ -45,7 +49,11 @@ setting NAME [true|false]  settings  label KEY  loot  recipes  recipe-sprite ID 
         }
     }
 
-    private static WaterContainerItem C(string name) => Items[name].GetComponent<WaterContainerItem>();
+    /// <summary>An item spawned here by name, or one the multiplayer mod created under that name.</summary>
+    private static Item I(string name) => Items.TryGetValue(name, out Item item) ? item
+        : UnityEngine.Object.FindObjectsOfType<Item>().First(i => i.gameObject.name == name);
+
+    private static WaterContainerItem C(string name) => I(name).GetComponent<WaterContainerItem>();
 
     private static void Run(string[] a)
     {
@@ -55,11 +63,12 @@ setting NAME [true|false]  settings  label KEY  loot  recipes  recipe-sprite ID 
             case "help": Console.WriteLine(Help); break;
             case "spawn":
                 Items[a[1]] = GameStartup.Spawn(a[2], a.Length > 3 ? a[3] : null, a.Length > 4 ? F(a[4]) : 0f);
+                Items[a[1]].gameObject.name = a[1];
                 Show(a[1]);
                 break;
-            case "give": camera.body.inventory.Add(Items[a[1]]); Console.WriteLine($"{a[1]} is in the inventory"); break;
+            case "give": camera.body.inventory.Add(I(a[1])); Console.WriteLine($"{a[1]} is in the inventory"); break;
             case "transfer": camera.StartLiquidTransfer(C(a[1]), C(a[2])); Report(a[1], a[2]); break;
-            case "combine": camera.body.CombineItems(Items[a[1]], Items[a[2]]); Report(a[1], a[2]); break;
+            case "combine": camera.body.CombineItems(I(a[1]), I(a[2])); Report(a[1], a[2]); break;
             case "pointer": Input.mousePosition = new Vector3(F(a[1]), F(a[2])); break;
             case "press": Input.Press(a.Length > 1 && a[1] == "right" ? KeyCode.Mouse1 : KeyCode.Mouse0); break;
             case "release": Input.Release(a.Length > 1 && a[1] == "right" ? KeyCode.Mouse1 : KeyCode.Mouse0); break;
@@ -78,7 +87,7 @@ setting NAME [true|false]  settings  label KEY  loot  recipes  recipe-sprite ID 
                 Console.WriteLine($"escape; minigame: {Describe()}, pause menu: {camera.pauseMenuOpen}");
                 break;
             case "drag":
-                camera.dragItem = Items[a[1]];
+                camera.dragItem = I(a[1]);
                 camera.dragImage.enabled = true;
                 Console.WriteLine($"dragging {a[1]}");
                 break;
@@ -138,8 +147,21 @@ setting NAME [true|false]  settings  label KEY  loot  recipes  recipe-sprite ID 
                     Console.WriteLine($"{method.DeclaringType?.Name}.{method.Name}: {info.Prefixes.Count} prefix, {info.Postfixes.Count} postfix");
                 }
                 break;
+            case "host": case "join": Multiplayer(a); break;
+            case "wait":
+                for (var clock = System.Diagnostics.Stopwatch.StartNew(); clock.ElapsedMilliseconds < int.Parse(a[1]); System.Threading.Thread.Sleep(5)) GameStartup.Frame();
+                Console.WriteLine($"frame {Time.frameCount}, minigame: {Describe()}");
+                break;
             default: Console.WriteLine("unknown command; try help"); break;
         }
+    }
+
+    /// <summary>Kept apart from Run so that the multiplayer mod is only loaded when asked for.</summary>
+    private static void Multiplayer(string[] a)
+    {
+        if (a[0] == "host") Together.Net.StartHost(a.Length > 1 ? int.Parse(a[1]) : 0);
+        else Together.Net.Join(a.Length > 2 ? a[2] : "localhost", int.Parse(a[1]));
+        Console.WriteLine($"{a[0]}: running {Together.Net.IsRunning}, port {Together.Net.Port}");
     }
 
     private static string Describe() => MinigameBase.main.currentMinigame is Minigame m ? m.GetType().Name : "none";
@@ -153,7 +175,7 @@ setting NAME [true|false]  settings  label KEY  loot  recipes  recipe-sprite ID 
 
     private static void Show(string name)
     {
-        Item item = Items[name];
+        Item item = I(name);
         WaterContainerItem c = item.GetComponent<WaterContainerItem>();
         Console.WriteLine(c == null
             ? $"{name}: {item.id}"
