@@ -477,12 +477,12 @@ public static class GameStartup
     /// </summary>
     public static void Frame()
     {
-        foreach (MonoBehaviour behaviour in GameObject.All.Where(g => g.activeInHierarchy).SelectMany(g => g.components).OfType<MonoBehaviour>().ToList())
+        foreach (MonoBehaviour behaviour in GameObject.All.SelectMany(g => g.components).OfType<MonoBehaviour>().ToList())
         {
             Type type = behaviour.GetType();
             if (!Updates.TryGetValue(type, out MethodInfo update))
                 Updates[type] = update = type.GetMethod("Update", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null, Type.EmptyTypes, null);
-            if (behaviour.isActiveAndEnabled) update?.Invoke(behaviour, null);
+            if (update != null && behaviour.isActiveAndEnabled) update.Invoke(behaviour, null);
         }
         List<RaycastResult> uiCasts = RaycastAll();
         PlayerCamera.main.HandleInput();
