@@ -48,6 +48,20 @@ public class PourTests : GameTest
     }
 
     [Fact]
+    public void KnockingAPlasticBottleAgainstAMilkCartonPlaysOnlyTheCardboardImpact()
+    {
+        PlayerCamera.main.StartLiquidTransfer(Container("milk"), Container("waterbottle", "water", 300f));
+
+        Pointer(1121, 365, 1);
+        Input.Press(KeyCode.Mouse0);
+        Path((1121, 365), (1060, 365), (990, 365), (930, 365));
+        Input.Release(KeyCode.Mouse0);
+
+        string[] impacts = Object.FindObjectsOfType<AudioSource>().Where(s => s.isPlaying && s.clip.name.StartsWith("ContainerImpact.")).Select(s => s.clip.name).ToArray();
+        Assert.StartsWith("ContainerImpact.Cardboard.Strong.", Assert.Single(impacts));
+    }
+
+    [Fact]
     public void WithNoLiquidLossSpilledLiquidReturnsToTheSource()
     {
         Settings.Get<SettingBool>(NoLiquidLossSetting.Name).value = true;

@@ -61,6 +61,8 @@ public class Item : MonoBehaviour
         {
             ["glass"] = new ItemInfo { fullName = "Glass", category = "container", combineable = true, waterContainer = true, capacity = 250f },
             ["bottle"] = new ItemInfo { fullName = "Bottle", category = "container", combineable = true, waterContainer = true, capacity = 1000f },
+            ["waterbottle"] = new ItemInfo { fullName = "Water bottle", category = "container", combineable = true, waterContainer = true, capacity = 500f },
+            ["milk"] = new ItemInfo { fullName = "Milk carton", category = "container", combineable = true, waterContainer = true, capacity = 1000f },
             ["syringe"] = new ItemInfo { fullName = "Syringe", category = "medical", combineable = true, waterContainer = true, capacity = 10f },
             ["plasticchunk"] = new ItemInfo { fullName = "Plastic chunk", category = "material" },
             ["knife"] = new ItemInfo { fullName = "Knife", category = "tool" }

@@ -203,6 +203,7 @@ namespace UnityEngine
             time += seconds;
             unscaledTime += seconds;
             frameCount++;
+            Object.DestroyDue();
             Input.EndFrame();
         }
     }

@@ -29,7 +29,18 @@ namespace UnityEngine
             o.destroyed = true;
             o.OnDestroyed();
         }
-        public static void Destroy(Object o, float delay) => Destroy(o);
+        private static readonly List<(Object target, float due)> DelayedDestroys = new List<(Object, float)>();
+        public static void Destroy(Object o, float delay)
+        {
+            if (delay > 0f) DelayedDestroys.Add((o, Time.time + delay));
+            else Destroy(o);
+        }
+        /// <summary>Destroys what a delayed Destroy asked for once its time has come; Time.Step calls it.</summary>
+        internal static void DestroyDue()
+        {
+            foreach (var (target, _) in DelayedDestroys.Where(d => d.due <= Time.time).ToList()) Destroy(target);
+            DelayedDestroys.RemoveAll(d => d.due <= Time.time);
+        }
         public static void DestroyImmediate(Object o) => Destroy(o);
         internal virtual void OnDestroyed() { }
         public static T FindObjectOfType<T>() where T : Object => GameObject.All.SelectMany(g => g.components).OfType<T>().FirstOrDefault(c => c);

@@ -15,7 +15,7 @@ internal static class Program
 {
     private static readonly Dictionary<string, Item> Items = new Dictionary<string, Item>(StringComparer.OrdinalIgnoreCase);
 
-    private const string Help = @"spawn NAME ITEM [LIQUID AMOUNT]   make an item (glass, bottle, syringe, funnel, ...)
+    private const string Help = @"spawn NAME ITEM [LIQUID AMOUNT]   make an item (glass, bottle, waterbottle, milk, syringe, funnel, ...)
 give NAME                          put an item in the player's inventory
 transfer NAME1 NAME2               PlayerCamera.StartLiquidTransfer(receiver, source)
 combine NAME1 NAME2                Body.CombineItems(receiver, source)
@@ -23,7 +23,7 @@ pointer X Y | press [right] | release [right] | key shift|escape down|up
 frames N                           run N frames (escape = press Escape for one frame)
 drag NAME | drain-hover | drain-release   drag an item over the drain and let go
 show [NAMES]                       containers' amounts
-minigame | ui                      the open minigame; its graphics: screen position, rotation, vertices
+minigame | ui                      the open minigame, its sounds playing; its graphics: screen position, rotation, vertices
 setting NAME [true|false]  settings  label KEY  loot  recipes  recipe-sprite ID  patches  help  quit
 host [PORT] | join PORT [ADDRESS]  with the multiplayer mod loaded (argument multiplayer): host, or join a host
 wait MS                            run frames for MS milliseconds of real time (network messages arrive)";
@@ -109,6 +109,9 @@ wait MS                            run frames for MS milliseconds of real time (
                 // The liquid the simulation counts in each container (receiving, source) this frame.
                 if (MinigameBase.main.currentMinigame is Minigame open && open.GetType().GetField("currentContainerLiquidAmounts", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(open) is float[] amounts)
                     Console.WriteLine($"in containers: {string.Join(", ", amounts.Select(x => x.ToString("0.#", CultureInfo.InvariantCulture)))}");
+                // The sounds playing now; a one-shot's loudness is its PlayOneShot scale.
+                foreach (AudioSource source in UnityEngine.Object.FindObjectsOfType<AudioSource>().Where(s => s.isPlaying))
+                    Console.WriteLine($"audio {source.gameObject.name}: {source.clip.name}, volume {source.volume * (source.lastOneShotVolume > 0f ? source.lastOneShotVolume : 1f):0.##}");
                 break;
             case "ui":
                 foreach (var g in MinigameBase.main.minigameScreen.GetComponentsInChildren<UnityEngine.UI.Graphic>())
