@@ -479,7 +479,7 @@ public static class GameStartup
     /// </summary>
     public static void Frame()
     {
-        foreach (MonoBehaviour behaviour in GameObject.All.SelectMany(g => g.components).OfType<MonoBehaviour>().ToList())
+        foreach (MonoBehaviour behaviour in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>())
         {
             Type type = behaviour.GetType();
             if (!Updates.TryGetValue(type, out MethodInfo update))

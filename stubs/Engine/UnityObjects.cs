@@ -43,7 +43,7 @@ namespace UnityEngine
         }
         public static void DestroyImmediate(Object o) => Destroy(o);
         internal virtual void OnDestroyed() { }
-        public static T FindObjectOfType<T>() where T : Object => GameObject.All.SelectMany(g => g.components).OfType<T>().FirstOrDefault(c => c);
+        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
         public static T[] FindObjectsOfType<T>() where T : Object => GameObject.All.SelectMany(g => g.components).OfType<T>().Where(c => c).ToArray();
         public override string ToString() => name;
     }
