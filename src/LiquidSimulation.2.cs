@@ -367,6 +367,13 @@ namespace RealisticLiquidTransfer
                 new ContainerShape(root, firstContainer, firstOutline, firstInteriorWalls),
                 new ContainerShape(root, secondContainer, secondOutline, secondInteriorWalls)
             };
+            // SetDropRadius ran before the containers existed, so they get its largest aggregate
+            // radius here.
+            foreach (ContainerShape container in containers)
+            {
+                container.SetMaximumDropRadius(dropRadius * 6.3245554f);
+                container.RefreshBoundaries();
+            }
             openingTransitions = new bool[containers.Length];
             containerDropSizes = new[]
             {

@@ -1328,6 +1328,9 @@ namespace RealisticLiquidTransfer {
     new ContainerShape(root,firstContainer,firstOutline,firstInteriorWalls),
     new ContainerShape(root,secondContainer,secondOutline,secondInteriorWalls)
    };
+   // The containers were made after SetDropRadius, so they get its largest aggregate radius here.
+   foreach(ContainerShape container in containers)
+    {container.SetMaximumDropRadius(dropRadius*Mathf.Sqrt(MaximumDropVolume));container.RefreshBoundaries();}
    openingTransitions=new bool[containers.Length];
    containerPoseChanged=new bool[containers.Length];
    // For example, a 1200 ml capacity gives tier 3, so drops settled in that container hold 3 units
@@ -3490,14 +3493,16 @@ namespace RealisticLiquidTransfer {
    Vector2 secondPosition=positions[second];
    float deltaX=secondPosition.x-firstPosition.x;
    float deltaY=secondPosition.y-firstPosition.y;
-   if(Mathf.Abs(deltaX)>=dropCollisionDistance || Mathf.Abs(deltaY)>=dropCollisionDistance) return;
+   // A container's drop radius multiplier scales single drops too.
+   float collisionDistance=GetDropRadius(first)+GetDropRadius(second);
+   if(Mathf.Abs(deltaX)>=collisionDistance || Mathf.Abs(deltaY)>=collisionDistance) return;
    float distanceSquared=deltaX*deltaX+deltaY*deltaY;
-   if(distanceSquared>=dropCollisionDistanceSquared) return;
+   if(distanceSquared>=collisionDistance*collisionDistance) return;
    if(detectHighSpeedCollision) ReportHighSpeedCollision(first,second);
    float distance=Mathf.Sqrt(distanceSquared);
    Vector2 delta=new Vector2(deltaX,deltaY);
    Vector2 normal=distance>0.0001f ? delta/distance : new Vector2(1f,0f);
-   float correction=(dropCollisionDistance-distance)*collisionCorrectionStrength*0.5f;
+   float correction=(collisionDistance-distance)*collisionCorrectionStrength*0.5f;
    positions[first]=firstPosition-normal*correction;
    positions[second]=secondPosition+normal*correction;
   }
@@ -3527,7 +3532,8 @@ namespace RealisticLiquidTransfer {
    float deltaX=secondPosition.x-firstPosition.x;
    float deltaY=secondPosition.y-firstPosition.y;
    float distanceSquared=deltaX*deltaX+deltaY*deltaY;
-   if(distanceSquared>velocityContactDistanceSquared) return;
+   float contactDistance=GetDropRadius(first)+GetDropRadius(second)+velocityContactMargin;
+   if(distanceSquared>contactDistance*contactDistance) return;
    float distance=Mathf.Sqrt(distanceSquared);
    Vector2 delta=new Vector2(deltaX,deltaY);
    Vector2 normal=distance>0.0001f ? delta/distance : new Vector2(1f,0f);

@@ -51,6 +51,8 @@ internal sealed class LiquidSurfaceGraphic : MaskableGraphic
         // Release must run before Destroy.
         densityRenderTexture = texture as RenderTexture ;
         SetVerticesDirty();
+        // mainTexture reaches the canvas renderer only when the material is rebuilt.
+        SetMaterialDirty();
     }
 
     internal void SetLiquidColorTexture(Texture texture)

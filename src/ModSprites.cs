@@ -179,8 +179,9 @@ namespace RealisticLiquidTransfer
         }
 
         /// <summary>
-        /// Drops trailing digits and the separators before them, for example "bottle_2" to "bottle"
-        /// and "cup-10" to "cup". A name without trailing digits is returned unchanged.
+        /// Drops trailing digits and the separators before them, for example "bottle_2" to "bottle",
+        /// "cup-10" to "cup" and "jar (3)" to "jar". A name without trailing digits is returned
+        /// unchanged.
         /// </summary>
         private static string RemoveTrailingStateNumber(string spriteName)
         {
@@ -188,22 +189,20 @@ namespace RealisticLiquidTransfer
             {
                 return spriteName;
             }
-            int digitStart = spriteName.Length;
+            // A bracketed number, as in "bottle (2)", ends with the closing bracket.
+            int digitEnd = spriteName.EndsWith(")") ? spriteName.Length - 1 : spriteName.Length;
+            int digitStart = digitEnd;
             while (digitStart > 0 && char.IsDigit(spriteName[digitStart - 1]))
             {
                 digitStart--;
             }
-            if (digitStart == spriteName.Length)
+            if (digitStart == digitEnd)
             {
                 return spriteName;
             }
-            if (digitStart > 0 && spriteName[digitStart - 1] == ')')
+            if (digitEnd < spriteName.Length && digitStart > 0 && spriteName[digitStart - 1] == '(')
             {
                 digitStart--;
-                if (digitStart > 0 && spriteName[digitStart - 1] == '(')
-                {
-                    digitStart--;
-                }
             }
             return spriteName.Substring(0, digitStart).TrimEnd(' ', '_', '-');
         }
@@ -278,9 +277,9 @@ namespace RealisticLiquidTransfer
                         }
 
                         width = gap;
-                        // Midway between the inner edge pixel indices. A left run ending at 20 and
-                        // a right run starting at 41 give a gap of 20 and a centre of 30.5.
-                        float center = (leftRun.End + rightRun.Start) * 0.5f;
+                        // Midway between the inner edge pixel centres, as for y. A left run ending
+                        // at 20 and a right run starting at 41 give a gap of 20 and a centre of 31.
+                        float center = (leftRun.End + rightRun.Start) * 0.5f + 0.5f;
                         position = new Vector2(
                             center - sprite.pivot.x,
                             y + 0.5f - sprite.pivot.y);

@@ -6,8 +6,9 @@ using UnityEngine;
 namespace RealisticLiquidTransfer
 {
     /// <summary>
-    /// Returning false from the prefix means the game's own instant transfer never runs. Even when
-    /// no minigame can start, nothing is transferred.
+    /// Returning false from the prefix means the game's own instant transfer never runs, unless the
+    /// quick-transfer key is held with its setting on. Even when no minigame can start, nothing is
+    /// transferred.
     /// </summary>
     [HarmonyPatch(typeof(PlayerCamera), "StartLiquidTransfer")]
     internal static class StartLiquidTransferPatch
@@ -15,6 +16,10 @@ namespace RealisticLiquidTransfer
         [HarmonyPrefix]
         private static bool Prefix(WaterContainerItem wat1, WaterContainerItem wat2)
         {
+            if (UnlockQuickLiquidTransferSetting.IsEnabled && Input.GetKey(KeyBinds.GetBind("expanddesc")))
+            {
+                return true;
+            }
             if (!MinigameBase.main)
             {
                 return false;

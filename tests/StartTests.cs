@@ -1,5 +1,7 @@
 using System.Linq;
 using HarmonyLib;
+using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace RealisticLiquidTransfer.Tests;
@@ -32,5 +34,18 @@ public class StartTests : GameTest
 
         Assert.Same(open, MinigameBase.main.currentMinigame);
         Assert.Equal(500f, bottle.CurrentTotal);
+    }
+    [Fact]
+    public void AContainerWhoseSpriteNameEndsInABracketedStateNumberIsDrawnWithItsFamilySprite()
+    {
+        WaterContainerItem cup = Container("glass");
+        Sprite state = Sprite.Create(new Texture2D(32, 32), new Rect(0f, 0f, 32f, 32f), new Vector2(0.5f, 0.5f));
+        state.name = "coffee (2)";
+        cup.GetComponent<SpriteRenderer>().sprite = state;
+
+        PlayerCamera.main.StartLiquidTransfer(cup, Container("bottle", "water", 500f));
+
+        Assert.Contains(Object.FindObjectsOfType<Image>(),
+            image => image.gameObject.name == "ReceivingContainer" && image.sprite == ModSprites.GetSprite("coffee"));
     }
 }
