@@ -1197,8 +1197,6 @@ namespace RealisticLiquidTransfer {
   /// Lattice spacing in drop radii used when seeding and spawning.
   /// </summary>
   float initialPacking=1.85f;
-  float dropCollisionDistance;
-  float dropCollisionDistanceSquared;
   int count;
   int totalLiquidUnits;
   /// <summary>
@@ -1207,11 +1205,6 @@ namespace RealisticLiquidTransfer {
   int dropCollisionPasses=MinimumDropCollisionPasses;
   float collisionCorrectionStrength=1f;
   float velocityContactMargin=DefaultVelocityContactMarginTenths/10f;
-  /// <summary>
-  /// Squared distance within which the velocity pass still treats single drops as touching: the
-  /// collision distance plus the margin.
-  /// </summary>
-  float velocityContactDistanceSquared;
   bool surfaceShaderEnabled;
   bool simulationFrozen;
   bool graphicsDirty=true;
@@ -1770,7 +1763,7 @@ namespace RealisticLiquidTransfer {
   }
   /// <summary>
   /// Clamped to 4–16, the same range as the tenths limits. Very small changes return early so the
-  /// grid is not reallocated. Collision distance and grid cell size are both one diameter, and each
+  /// grid is not reallocated. The grid cell size is one diameter, and each
   /// container is told the largest aggregate radius (r×√40) so its padded rectangle keeps that much
   /// clearance.
   /// </summary>
@@ -1778,10 +1771,6 @@ namespace RealisticLiquidTransfer {
    radius=Mathf.Clamp(radius,4f,16f);
    if(Mathf.Abs(dropRadius-radius)<=0.001f) return;
    dropRadius=radius;
-   dropCollisionDistance=dropRadius*2f;
-   dropCollisionDistanceSquared=dropCollisionDistance*dropCollisionDistance;
-   float contactDistance=dropCollisionDistance+velocityContactMargin;
-   velocityContactDistanceSquared=contactDistance*contactDistance;
    RebuildSpatialGrid();
    if(containers!=null) foreach(ContainerShape container in containers)
     { container.SetMaximumDropRadius(dropRadius*
@@ -1830,8 +1819,6 @@ namespace RealisticLiquidTransfer {
   internal void SetVelocityContactMarginTenths(int tenths) {
    float margin=Mathf.Clamp(tenths,MinimumVelocityContactMarginTenths,MaximumVelocityContactMarginTenths)/10f;
    velocityContactMargin=margin;
-   float contactDistance=dropCollisionDistance+margin;
-   velocityContactDistanceSquared=contactDistance*contactDistance;
   }
   /// <summary>
   /// Resets inflow totals and applies the full collision settings used during the minigame.
