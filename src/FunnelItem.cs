@@ -100,7 +100,7 @@ namespace RealisticLiquidTransfer
 
             Bounds spriteBounds = sprite.bounds;
             Vector2 extents = spriteBounds.extents;
-            const float outletWidthRatio = 0.25f; // INVARIANT 1/4 of width.
+            const float outletWidthRatio = 0.25f;
             const float outletColumnHeightRatio = 0.5555556f;
             var bowlCollider = item.AddComponent<BoxCollider2D>();
             // The bowl box spans the full width and is pinned to the sprite's top; the outlet box

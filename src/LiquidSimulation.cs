@@ -2720,11 +2720,11 @@ namespace RealisticLiquidTransfer {
      (assignment==0 || !insideAssignedContainerBeforeCorrection ||
       (!firstAssignmentMovedWithPose && (leftFirstContainer || enteredSecondContainer))))
      assignment=GetContainerAssignment(position,radius);
-    for(int checked_=0;checked_<containers.Length;checked_++)
+    for(int containerIndex=0;containerIndex<containers.Length;containerIndex++)
     {
-     ContainerShape container=containers[checked_];
-     if(openingTransitions[checked_]) continue;
-     bool shouldBeInside=assignment==checked_+1;
+     ContainerShape container=containers[containerIndex];
+     if(openingTransitions[containerIndex]) continue;
+     bool shouldBeInside=assignment==containerIndex+1;
      // The assigned container keeps the drop inside; the other container only pushes it out when
      // the drop is unassigned or not inside its own container, so drops in overlapping shapes are
      // left alone.
@@ -3770,9 +3770,9 @@ namespace RealisticLiquidTransfer {
     for(int drop=0;drop<count;drop++)
     {
      Vector2 position=GetDensitySwapVisualPosition(drop);
-     bool density_swapping = densitySwapProgress[drop]>=0f;
+     bool isDensitySwapping = densitySwapProgress[drop]>=0f;
      Vector4 swapPath=densitySwapPaths[drop];
-     Vector2 swapSource = density_swapping
+     Vector2 swapSource = isDensitySwapping
       ? new Vector2(swapPath.x,swapPath.y):position,swapDelta=position-swapSource;
      float swapDistanceSquared=swapDelta.sqrMagnitude;
      float dropRadius=GetDropRadius(drop),contributionRadius=dropRadius*2.2f;
@@ -3796,7 +3796,7 @@ namespace RealisticLiquidTransfer {
      int maximumX=Mathf.Min(densityTextureWidth-1,Mathf.CeilToInt(centerX+ellipseXRadius));
      int minimumY=Mathf.Max(0,Mathf.FloorToInt(centerY-ellipseYRadius));
      int maximumY=Mathf.Min(densityTextureHeight-1,Mathf.CeilToInt(centerY+ellipseYRadius));
-     if(density_swapping) {
+     if(isDensitySwapping) {
       // Its two endpoints move in opposite directions during the swap. Add
       // the start containment region without banding through a long oval.
       float startCenterX=(swapSource.x-minimumScreenX)*xScale;
@@ -3830,7 +3830,7 @@ namespace RealisticLiquidTransfer {
        }
        // While swapping, a capsule from the swap source to the current visual position is added as
        // well, so the drop stays visible along its whole path.
-       if(density_swapping && swapDistanceSquared>0.0001f) {
+       if(isDensitySwapping && swapDistanceSquared>0.0001f) {
         Vector2 pixelPosition=position+new Vector2(dropXOffset,dropYOffset);
         float location=Mathf.Clamp01(Vector2.Dot(
          pixelPosition-swapSource,swapDelta)/swapDistanceSquared);
