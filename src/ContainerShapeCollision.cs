@@ -322,7 +322,7 @@ internal static class ContainerShapeCollision
         Quaternion rotation = Quaternion.Euler(0f, 0f, angle);
         for (int index = 0; index < points.Length; index++)
         {
-            Vector3 rotated = rotation * (Vector3)(points[index] * scale);
+            Vector3 rotated = rotation * (points[index] * scale);
             transformed[index] = position + new Vector2(rotated.x, rotated.y);
         }
     }

@@ -57,9 +57,7 @@ namespace RealisticLiquidTransfer
         /// </summary>
         internal static Vector2 TransformOpeningPoint(RectTransform container, Vector2 point)
         {
-            Vector3 scaled = Vector3.Scale(
-                (Vector3)point,
-                container.localScale);
+            Vector3 scaled = Vector3.Scale(point, container.localScale);
             Vector3 rotated = container.localRotation * scaled;
             return new Vector2(rotated.x, rotated.y);
         }

@@ -159,20 +159,20 @@ namespace RealisticLiquidTransfer
         /// Tuning values start at their defaults and are replaced by clamped PlayerPrefs values in
         /// Start.
         /// </summary>
-        private float containerImpactThreshold = 900f;
-        private float containerImpactPitchVariation = 10f;
-        private float containerImpactWeakVolumeMultiplier = 1f;
-        private float containerImpactStrongVolumeMultiplier = 1f;
-        private float containerImpactStrongMinimumVolume = 0.1f;
-        private float containerImpactFullVolumeVelocity = 2000f;
-        private float containerImpactMasterVolumeMultiplier = 1f;
-        private float maximumFillAudioSpeed = 100f;
+        private float containerImpactThreshold = DefaultContainerImpactThreshold;
+        private float containerImpactPitchVariation = DefaultContainerImpactPitchVariation;
+        private float containerImpactWeakVolumeMultiplier = ContainerImpactAudioCatalog.DefaultWeakVolumeMultiplier;
+        private float containerImpactStrongVolumeMultiplier = ContainerImpactAudioCatalog.DefaultStrongVolumeMultiplier;
+        private float containerImpactStrongMinimumVolume = ContainerImpactAudioCatalog.DefaultStrongMinimumVolume;
+        private float containerImpactFullVolumeVelocity = ContainerImpactAudioCatalog.DefaultFullVolumeVelocity;
+        private float containerImpactMasterVolumeMultiplier = ContainerImpactAudioCatalog.DefaultMasterVolumeMultiplier;
+        private float maximumFillAudioSpeed = DefaultMaximumFillAudioSpeed;
         private float fillAudioVolumeMultiplier = 1f;
-        private float fillAudioSpeedAtFull = 0.5f;
-        private float fillAudioLowPassCutoffAtFull = 1200f;
-        private float fastDropCollisionChance = 0.01f;
-        private float fastDropCollisionSpeedThreshold = 700f;
-        private int maximumConcurrentSplashSounds = 1;
+        private float fillAudioSpeedAtFull = DefaultFillAudioSpeedAtFull;
+        private float fillAudioLowPassCutoffAtFull = DefaultFillAudioLowPassCutoffAtFull;
+        private float fastDropCollisionChance = DefaultFastDropCollisionChance;
+        private float fastDropCollisionSpeedThreshold = DefaultFastDropCollisionSpeed;
+        private int maximumConcurrentSplashSounds = DefaultConcurrentSplashSounds;
         private float funnelGapMultiplier = 1f;
         /// <summary>
         /// Rotation state. rotationAngle accumulates without wrapping, rotationPivotPosition is the
@@ -220,7 +220,7 @@ namespace RealisticLiquidTransfer
         /// Static, so every instance shares it, and it keeps the last positive capacity seen for
         /// the reference sprite. ApplyAreaScale scales containers relative to this capacity.
         /// </summary>
-        private static float referenceCapacity = 250f;
+        private static float referenceCapacity = ReferenceCapacity;
 
         /// <summary>
         /// Range for the strong-impact velocity threshold, in screen units per second, read from
@@ -552,23 +552,23 @@ namespace RealisticLiquidTransfer
                 0f,
                 ContainerSeparatedGap);
             containerImpactWeakVolumeMultiplier = Mathf.Clamp(
-                PlayerPrefs.GetFloat(ContainerImpactWeakVolumeMultiplierPref, 1f),
+                PlayerPrefs.GetFloat(ContainerImpactWeakVolumeMultiplierPref, ContainerImpactAudioCatalog.DefaultWeakVolumeMultiplier),
                 0f,
                 2f);
             containerImpactStrongVolumeMultiplier = Mathf.Clamp(
-                PlayerPrefs.GetFloat(ContainerImpactStrongVolumeMultiplierPref, 1f),
+                PlayerPrefs.GetFloat(ContainerImpactStrongVolumeMultiplierPref, ContainerImpactAudioCatalog.DefaultStrongVolumeMultiplier),
                 0f,
                 2f);
             containerImpactStrongMinimumVolume = Mathf.Clamp01(
-                PlayerPrefs.GetFloat(ContainerImpactStrongMinimumVolumePref, 0.1f));
+                PlayerPrefs.GetFloat(ContainerImpactStrongMinimumVolumePref, ContainerImpactAudioCatalog.DefaultStrongMinimumVolume));
             // The full-volume velocity is kept above the strong threshold: a threshold of 900
             // forces it to at least 901.
             containerImpactFullVolumeVelocity = Mathf.Clamp(
-                PlayerPrefs.GetFloat(ContainerImpactFullVolumeVelocityPref, 2000f),
+                PlayerPrefs.GetFloat(ContainerImpactFullVolumeVelocityPref, ContainerImpactAudioCatalog.DefaultFullVolumeVelocity),
                 containerImpactThreshold + 1f,
-                5000f);
+                ContainerImpactAudioCatalog.MaximumFullVolumeVelocity);
             containerImpactMasterVolumeMultiplier = Mathf.Clamp(
-                PlayerPrefs.GetFloat(ContainerImpactMasterVolumeMultiplierPref, 1f),
+                PlayerPrefs.GetFloat(ContainerImpactMasterVolumeMultiplierPref, ContainerImpactAudioCatalog.DefaultMasterVolumeMultiplier),
                 0f,
                 2f);
             // Minimum and maximum fill speeds are kept at least 1 apart, so the InverseLerp in
@@ -1232,7 +1232,7 @@ namespace RealisticLiquidTransfer
             funnelDragSurface = CreateFunnelDragSurface();
             leftFunnelSide = CreateFunnelSide("FunnelLeftSide", sprite);
             rightFunnelSide = CreateFunnelSide("FunnelRightSide", sprite);
-            funnelWallPoints = new Vector2[8];
+            funnelWallPoints = new Vector2[FunnelGeometry.WallPointCount];
             funnelDebugLines = new Image[4];
             for (int index = 0; index < funnelDebugLines.Length; index++)
             {
@@ -1546,7 +1546,7 @@ namespace RealisticLiquidTransfer
         {
             Vector3 unrotatedOffset =
                 Quaternion.Inverse(container.Transform.localRotation)
-                * (Vector3)(rootPoint - container.Transform.anchoredPosition);
+                * (rootPoint - container.Transform.anchoredPosition);
             Vector3 localScale = container.Transform.localScale;
             return new Vector2(
                 unrotatedOffset.x / localScale.x,
@@ -1563,7 +1563,7 @@ namespace RealisticLiquidTransfer
         {
             Vector3 rotatedOffset =
                 container.Transform.localRotation
-                * Vector3.Scale((Vector3)localPoint, container.Transform.localScale);
+                * Vector3.Scale(localPoint, container.Transform.localScale);
             return container.Transform.anchoredPosition
                 + new Vector2(rotatedOffset.x, rotatedOffset.y);
         }

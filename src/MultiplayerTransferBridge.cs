@@ -603,7 +603,7 @@ namespace RealisticLiquidTransfer
                 return false;
 
             object destroyed = ReadMember(syncInfo, "IsDestroyed");
-            if (destroyed is bool && (bool)destroyed)
+            if (destroyed is true)
                 return false;
             object syncIdValue = ReadMember(ReadMember(syncInfo, "syncId"), "id");
             if (syncIdValue == null)
@@ -989,7 +989,7 @@ namespace RealisticLiquidTransfer
         {
             container = null;
             object destroyed = ReadMember(syncInfo, "IsDestroyed");
-            if (syncInfo == null || (destroyed is bool && (bool)destroyed) || !TryGetSyncIdentity(syncInfo, out ushort syncId, out byte version)
+            if (syncInfo == null || destroyed is true || !TryGetSyncIdentity(syncInfo, out ushort syncId, out byte version)
                 || syncId != change.SyncId || version != change.Version)
                 return false;
             GameObject gameObject = ReadMember(syncInfo, "go") as GameObject;

@@ -496,9 +496,7 @@ namespace RealisticLiquidTransfer
     {
         /// <summary>
         /// Replaces lookups that come back as one of these keys with fixed English text. The
-        /// setting keys are "gameset" plus the setting name, and the descriptions add "dsc". The
-        /// two no-loss strings are literals that match NoLiquidLossSetting's Label and Description,
-        /// so edit both together.
+        /// setting keys are "gameset" plus the setting name, and the descriptions add "dsc".
         /// </summary>
         [HarmonyPostfix]
         private static void Postfix(ref string __result)
@@ -509,21 +507,21 @@ namespace RealisticLiquidTransfer
                 return;
             }
 
-            if (string.Equals(__result, "gamesetrealliquidtransfer.noliquidloss", StringComparison.Ordinal))
+            if (string.Equals(__result, "gameset" + NoLiquidLossSetting.Name, StringComparison.Ordinal))
             {
-                __result = "[Liquid] No liquid loss";
+                __result = NoLiquidLossSetting.Label;
                 return;
             }
 
-            if (string.Equals(__result, "gamesetrealliquidtransfer.noliquidlossdsc", StringComparison.Ordinal))
+            if (string.Equals(__result, "gameset" + NoLiquidLossSetting.Name + "dsc", StringComparison.Ordinal))
             {
-                __result = "Return liquid outside or removed from the minigame to the source container, then the receiver if the source is full.";
+                __result = NoLiquidLossSetting.Description;
                 return;
             }
 
             if (string.Equals(
                 __result,
-                "gamesetrealliquidtransfer.unlockquickliquidtransfer",
+                "gameset" + UnlockQuickLiquidTransferSetting.Name,
                 StringComparison.Ordinal))
             {
                 __result = UnlockQuickLiquidTransferSetting.Label;
@@ -532,7 +530,7 @@ namespace RealisticLiquidTransfer
 
             if (string.Equals(
                 __result,
-                "gamesetrealliquidtransfer.unlockquickliquidtransferdsc",
+                "gameset" + UnlockQuickLiquidTransferSetting.Name + "dsc",
                 StringComparison.Ordinal))
             {
                 __result = UnlockQuickLiquidTransferSetting.Description;
