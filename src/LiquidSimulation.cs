@@ -1314,7 +1314,7 @@ namespace RealisticLiquidTransfer {
     maximumScreenX=Mathf.Max(maximumScreenX,p.x);minimumScreenY=Mathf.Min(minimumScreenY,p.y);
     maximumScreenY=Mathf.Max(maximumScreenY,p.y);}
    // The field starts at DefaultDropRadius (about 8.84), so setting 9.5 always passes
-   // SetDropRadius's unchanged check and initialises collision distances and the grid.
+   // SetDropRadius's unchanged check and initialises the grid.
    SetDropRadius(9.5f);
    SetInitialPacking(initialPacking);
    containers=new[]{
@@ -1322,8 +1322,7 @@ namespace RealisticLiquidTransfer {
     new ContainerShape(root,secondContainer,secondOutline,secondInteriorWalls)
    };
    // The containers were made after SetDropRadius, so they get its largest aggregate radius here.
-   foreach(ContainerShape container in containers)
-    {container.SetMaximumDropRadius(dropRadius*Mathf.Sqrt(MaximumDropVolume));container.RefreshBoundaries();}
+   RefreshContainerDropRadius();
    openingTransitions=new bool[containers.Length];
    containerPoseChanged=new bool[containers.Length];
    // For example, a 1200 ml capacity gives tier 3, so drops settled in that container hold 3 units
@@ -1772,10 +1771,17 @@ namespace RealisticLiquidTransfer {
    if(Mathf.Abs(dropRadius-radius)<=0.001f) return;
    dropRadius=radius;
    RebuildSpatialGrid();
+   RefreshContainerDropRadius();
+   graphicsDirty=true;
+  }
+  /// <summary>
+  /// Tells each container, once there are any, the largest aggregate radius for the current drop
+  /// radius.
+  /// </summary>
+  void RefreshContainerDropRadius() {
    if(containers!=null) foreach(ContainerShape container in containers)
     { container.SetMaximumDropRadius(dropRadius*
      Mathf.Sqrt(MaximumDropVolume));container.RefreshBoundaries(); }
-   graphicsDirty=true;
   }
   static void ValidateDropRadiusMultiplier(float multiplier,string parameterName) {
    if(float.IsNaN(multiplier) || float.IsInfinity(multiplier) || multiplier<=0f)
